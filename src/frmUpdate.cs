@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using System.Net;
 using System.IO;
 using System.Xml;
-using Component;
 using System.Diagnostics;
 using System.Threading;
 
@@ -130,7 +129,7 @@ namespace baiduDown.AutoUpdate
                 {
                     for (int i = 0; i < p.Threads.Count; i++)
                     {
-                        p.Threads[i].Dispose();
+                        if (p.Threads[i] != null) p.Threads[i].Dispose();
                     }
                     p.Kill();
                     return;
