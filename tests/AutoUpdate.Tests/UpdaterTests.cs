@@ -123,8 +123,6 @@ namespace AutoUpdate.Tests
             {
                 WorkingDirectory = server,
                 UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
             });
             Assert.True(WaitFor(() =>
             {
