@@ -18,6 +18,7 @@ namespace baiduDown.AutoUpdate
             sn = new SkinSharp.SkinH_Net();
             sn.Attach();
             InitializeComponent();
+            CreateHandle();//先建窗口句柄，DoUpdate才能经Invoke回到界面线程
             Thread th = new Thread(new ThreadStart(DoUpdate));
             th.Start();
         }
@@ -69,7 +70,8 @@ namespace baiduDown.AutoUpdate
             XmlDocument xmldoc = new XmlDocument();
             xmldoc.Load(xmlPath);
             string UpdaterUrl = xmldoc.SelectNodes("//AutoUpdater/UpdateUrl")[0].InnerText + "UpdateList.xml";
-            DownAutoUpdateFile(UpdaterUrl);
+            if (!DownAutoUpdateFile(UpdaterUrl))
+                return false;
 
             string localVersion = xmldoc.SelectNodes("//AutoUpdater/Version")[0].InnerText;//本地XML中AutoUpdater的v版本号
             XmlDocument xmlTempDoc = new XmlDocument();
@@ -84,7 +86,7 @@ namespace baiduDown.AutoUpdate
         /// <summary>
         /// 下载自动更新的xml文件
         /// </summary>
-        public void DownAutoUpdateFile(string UpdaterUrl)
+        public bool DownAutoUpdateFile(string UpdaterUrl)
         {
             if (!Directory.Exists(Application.StartupPath + "\\temp"))
                 Directory.CreateDirectory(Application.StartupPath + "\\temp");
@@ -92,26 +94,26 @@ namespace baiduDown.AutoUpdate
             try
             {
                 WebRequest webreq = WebRequest.Create(UpdaterUrl);
-                WebResponse webres = webreq.GetResponse();
-
+                using (WebResponse webres = webreq.GetResponse())
                 if (webres.ContentLength > 0)
                 {
                     try
                     {
                         WebClient client = new WebClient();
                         client.DownloadFile(UpdaterUrl, Application.StartupPath + "\\temp\\UpdateList.xml");
+                        return true;
                     }
                     catch
                     {
-                        return;
+                        return false;
                     }
                 }
             }
             catch (WebException ex)
             {
                 MessageBox.Show("连接更新服务器失败！\n" + ex.Message.ToString(), "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                this.Close();
             }
+            return false;
         }
         /// <summary>
         /// 关闭主进程
@@ -132,6 +134,7 @@ namespace baiduDown.AutoUpdate
                         if (p.Threads[i] != null) p.Threads[i].Dispose();
                     }
                     p.Kill();
+                    p.WaitForExit();
                     return;
                 }
             }
@@ -289,19 +292,19 @@ namespace baiduDown.AutoUpdate
                         }
                         offset += nReceived;
                         nCount -= nReceived;//剩余量
-                        SetSingleDownUIValue(singleDown.Value + nReceived, 0);
+                        SetSingleDownUIValue(offset, 0);
 
                         float nPercent = offset / 1024f;
                         float fLength = buffer.Length / 1024f;
                         int value = Convert.ToInt32(nPercent / fLength * 100.0f);
                     }
 
-                    FileStream fs = new FileStream(desPath, FileMode.OpenOrCreate, FileAccess.Write);
+                    FileStream fs = new FileStream(desPath, FileMode.Create, FileAccess.Write);
                     fs.Write(buffer, 0, buffer.Length);
                     stream.Close();
                     reader.Close();
                     fs.Close();
-                    SetMainDownUIValue(mainDown.Value + 1, 0);
+                    SetMainDownUIValue(files.IndexOf(fileAndVersion) + 1, 0);
                 }
                 catch (Exception e)
                 {
@@ -349,7 +352,8 @@ namespace baiduDown.AutoUpdate
             {
                 string fileName = xnl[i].Attributes["Name"].Value.Trim();
                 string fileVersion = xnl[i].Attributes["Ver"].Value.Trim().Replace(".", "");
-                list.Add(fileName + "|" + fileVersion);
+                if (Array.IndexOf(fileName.Split('/', '\\'), "..") < 0)//不接受指向程序目录以外的文件
+                    list.Add(fileName + "|" + fileVersion);
             }
             return list;
         }
