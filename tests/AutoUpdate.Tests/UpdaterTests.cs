@@ -34,10 +34,11 @@ namespace AutoUpdate.Tests
             Write(app, "UpdateList.xml", UpdateList(url, "1.0", "a|1.0", "b|1.0"));
             Write(app, "a", "local a");
             Write(app, "b", "local b");
-            Write(server, "UpdateList.xml", UpdateList(url, "1.1", "a|1.0", "b|1.1", "c|1.0"));
+            Write(server, "UpdateList.xml", UpdateList(url, "1.1", "a|1.0", "b|1.1", "c|1.0", "../outside|1.0"));
             Write(server, "a", "server a");
             Write(server, "b", "server b");
             Write(server, "c", "server c");
+            Write(server, "outside", "server outside");
             Process oldMain = StartMainApp();
 
             Assert.True(RunUpdater().WaitForExit(60000));
@@ -45,6 +46,7 @@ namespace AutoUpdate.Tests
             Assert.Equal("local a", Read("a"));
             Assert.Equal("server b", Read("b"));
             Assert.Equal("server c", Read("c"));
+            Assert.False(File.Exists(Path.Combine(root, "outside")));
             Assert.Contains("<Version>1.1</Version>", Read("UpdateList.xml"));
             Assert.Empty(Directory.GetFiles(Path.Combine(app, "temp")));
             Assert.True(oldMain.WaitForExit(10000));
@@ -76,9 +78,12 @@ namespace AutoUpdate.Tests
             Write(app, "UpdateList.xml", localList);
             Write(app, "a", "local a");
 
-            RunUpdater();
+            Process run = RunUpdater();
 
             Assert.True(WaitFor(() => WindowTitles().Contains("\"错误\"")));
+            Process.Start("xdotool", "search --name ^OK$ mousemove --window %1 5 5 click 1").WaitForExit();
+            Assert.True(run.WaitForExit(10000));
+            Assert.Equal(0, run.ExitCode);
             Assert.Equal("local a", Read("a"));
             Assert.Equal(localList, Read("UpdateList.xml"));
         }
