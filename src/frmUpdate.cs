@@ -111,7 +111,7 @@ namespace baiduDown.AutoUpdate
             }
             catch (WebException ex)
             {
-                MessageBox.Show("连接更新服务器失败！\n" + ex.Message.ToString(), "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show("连接更新服务器失败！\n" + ex.Message, "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             return false;
         }
@@ -123,7 +123,7 @@ namespace baiduDown.AutoUpdate
             string xmlPath = Application.StartupPath + "\\UpdateList.xml";
             XmlDocument xmldoc = new XmlDocument();
             xmldoc.Load(xmlPath);
-            string mainProcess = xmldoc.SelectNodes("//AutoUpdater/MainProcess")[0].InnerText.ToString();
+            string mainProcess = xmldoc.SelectNodes("//AutoUpdater/MainProcess")[0].InnerText;
             Process[] pro = Process.GetProcesses();
             foreach (Process p in pro)
             {
@@ -163,7 +163,7 @@ namespace baiduDown.AutoUpdate
             string xmlPath = Application.StartupPath + "\\UpdateList.xml";
             XmlDocument xmldoc = new XmlDocument();
             xmldoc.Load(xmlPath);
-            string mainProcess = xmldoc.SelectNodes("//AutoUpdater/MainProcess")[0].InnerText.ToString();
+            string mainProcess = xmldoc.SelectNodes("//AutoUpdater/MainProcess")[0].InnerText;
             //重启主程序
             ProcessStartInfo info = new ProcessStartInfo();
             info.FileName = mainProcess + ".exe";
@@ -195,8 +195,7 @@ namespace baiduDown.AutoUpdate
         public delegate void MainDownUIDelegateHandle(int mvalue, int mcount);
         public void SetMainDownUIValue(int mvalue, int mcount)
         {
-            bool IsUse = this.InvokeRequired;
-            if (IsUse)
+            if (this.InvokeRequired)
             {
                 //获得委托对象
                 MainDownUIDelegateHandle mdh = new MainDownUIDelegateHandle(SetMainDownUIValue);
@@ -226,8 +225,7 @@ namespace baiduDown.AutoUpdate
         public delegate void SingleDownUIDelegateHandle(int mvalue, int mcount);
         public void SetSingleDownUIValue(int mvalue, int mcount)
         {
-            bool IsUse = this.InvokeRequired;
-            if (IsUse)
+            if (this.InvokeRequired)
             {
                 //获得委托对象
                 SingleDownUIDelegateHandle sdh = new SingleDownUIDelegateHandle(SetSingleDownUIValue);
@@ -262,7 +260,7 @@ namespace baiduDown.AutoUpdate
             string localXmlPath = Application.StartupPath + "\\UpdateList.xml";
             XmlDocument localXmlDoc = new XmlDocument();
             localXmlDoc.Load(localXmlPath);
-            string serverUpdaterUrl = localXmlDoc.SelectNodes("//AutoUpdater/UpdateUrl")[0].InnerText.ToString();
+            string serverUpdaterUrl = localXmlDoc.SelectNodes("//AutoUpdater/UpdateUrl")[0].InnerText;
             foreach (string fileAndVersion in files)
             {
                 //获取文件路径
@@ -364,7 +362,7 @@ namespace baiduDown.AutoUpdate
             string localXmlPath = Application.StartupPath + "\\UpdateList.xml";
             XmlDocument localXmlDoc = new XmlDocument();
             localXmlDoc.Load(localXmlPath);
-            string serverXmlPath = localXmlDoc.SelectNodes("//AutoUpdater/UpdateUrl")[0].InnerText.ToString() + "\\UpdateList.xml";
+            string serverXmlPath = localXmlDoc.SelectNodes("//AutoUpdater/UpdateUrl")[0].InnerText + "\\UpdateList.xml";
             localXmlDoc.Load(serverXmlPath);
             //获取更新文件节点
             XmlNodeList xnl = localXmlDoc.SelectNodes("//AutoUpdater/Files/File");
