@@ -277,7 +277,6 @@ namespace baiduDown.AutoUpdate
                 try
                 {
                     Stream stream = wres.GetResponseStream();
-                    StreamReader reader = new StreamReader(stream);
                     byte[] buffer = new byte[recvCount];
                     int nCount = buffer.Length;//记录剩余量
                     int offset = 0;
@@ -291,16 +290,11 @@ namespace baiduDown.AutoUpdate
                         offset += nReceived;
                         nCount -= nReceived;//剩余量
                         SetSingleDownUIValue(offset, 0);
-
-                        float nPercent = offset / 1024f;
-                        float fLength = buffer.Length / 1024f;
-                        int value = Convert.ToInt32(nPercent / fLength * 100.0f);
                     }
 
                     FileStream fs = new FileStream(desPath, FileMode.Create, FileAccess.Write);
                     fs.Write(buffer, 0, buffer.Length);
                     stream.Close();
-                    reader.Close();
                     fs.Close();
                     SetMainDownUIValue(files.IndexOf(fileAndVersion) + 1, 0);
                 }
